@@ -67,7 +67,7 @@ namespace XlDeviceAccess.Vtp
 
             // The reported info is rebuilt from the connection info, so an IP gateway reports port
             // 4711 rather than the port it was given.
-            GatewayDiscoveredAction?.Invoke(connectionInfo.ToGatewayConnectionInfo());
+            await (GatewayDiscoveredAction?.Invoke(connectionInfo.ToGatewayConnectionInfo()) ?? Task.CompletedTask);
         }
     }
 }
