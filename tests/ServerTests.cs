@@ -86,7 +86,8 @@ namespace XlDeviceAccess.Tests
             Assert.Equal(NativeMethods.XL_ERR_HW_NOT_PRESENT, (int)Call(_port, "ExecuteCommand", command.Replace(Device, UnknownDevice))["Result"]);
 
             var foreign = "{\"$type\":\"System.IO.FileInfo, System.Private.CoreLib\",\"fileName\":\"x\"}";
-            Assert.Contains("is not allowed", (string)Call(_port, "ExecuteCommand", foreign)["Error"]);
+            Assert.Equal(NativeMethods.XL_ERR_WRONG_PARAMETER, (int)Call(_port, "ExecuteCommand", foreign)["Result"]);
+            Assert.Equal(NativeMethods.XL_ERR_WRONG_PARAMETER, (int)Call(_port, "ExecuteCommand", "no json")["Result"]);
             Assert.Equal(0, (int)Call(_port, "BackupVasetCount")["Result"]);
         }
 

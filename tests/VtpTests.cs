@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using System.Threading.Tasks;
@@ -92,6 +93,13 @@ namespace XlDeviceAccess.Tests
                 Assert.Equal(new Version("0.5"), Application(client).ApplicationVersion);
                 Assert.True(app.IsRunning());
             }
+
+            // A failed result, before or at progress 100, fails the install.
+            foreach (ushort progress in new ushort[] { 50, 100 })
+            {
+                var install = Task.Run(() => new VtpApplicationInstaller(new FailingClient { Progress = progress }).Install(Offer("2.0")));
+                Assert.IsType<VtpException>(Assert.Throws<AggregateException>(() => install.Wait(10000)).InnerException);
+            }
         }
 
         [Fact]
@@ -138,6 +146,25 @@ namespace XlDeviceAccess.Tests
             SourcePath = XlApiServer.Info.SourcePath,
             ProgramOptions = XlApiServer.Info.ProgramOptions
         };
+
+        private class FailingClient : IControlServiceClient
+        {
+            public ushort Progress;
+
+            public int AddRef() => 1;
+
+            public int Release() => 0;
+
+            public VtpResult GetListOfInstalledApplications(out IEnumerable<IVtpApplication> applications) => throw new NotSupportedException();
+
+            public VtpResult GetApplicationById(string applicationId, ref IVtpApplication application) => throw new NotSupportedException();
+
+            public VtpResult StartInstallAplication(VtpApplicationSetupInfo setupInfo, ProgressNotificationHandler progressHandler)
+            {
+                progressHandler(Progress, new VtpResult(unchecked((int)0x80004005)));
+                return new VtpResult(0);
+            }
+        }
 
         private static void Install(IControlServiceClient client, string version)
         {

@@ -9,6 +9,8 @@ namespace XlDeviceAccess.Shared
     {
         public const short XL_SUCCESS = 0;
 
+        public const short XL_ERR_WRONG_PARAMETER = 101;
+
         public const short XL_ERR_HW_NOT_PRESENT = 129;
     }
 }

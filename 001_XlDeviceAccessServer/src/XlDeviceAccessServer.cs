@@ -165,6 +165,10 @@ namespace XlDeviceAccess.Server
             {
                 return (int)e.Status;
             }
+            catch (Exception e) when (e is JsonException || e is FileLoadException)
+            {
+                return (int)NativeMethods.XL_ERR_WRONG_PARAMETER;
+            }
         }
 
         public override int BackupVasetCount(out uint count)

@@ -23,6 +23,8 @@ namespace XlDeviceAccess.Vtp
 
         private readonly AutoResetEvent mWaitHandle = new AutoResetEvent(false);
 
+        private VtpResult mInstallResult;
+
         public static bool IsInstalled(IControlServiceClient client, string appId)
         {
             var result = client.GetListOfInstalledApplications(out var appList);
@@ -52,7 +54,11 @@ namespace XlDeviceAccess.Vtp
             }
 
             // Throws before this if the list has no matching id.
-            application.DownloadApplicationPlugin(folderPath);
+            var downloadResult = application.DownloadApplicationPlugin(folderPath);
+            if (!downloadResult.Succeeded)
+            {
+                throw new VtpException(nameof(application.DownloadApplicationPlugin), downloadResult);
+            }
         }
 
         public void Install(XlApiServerInfo installInfo)
@@ -68,20 +74,26 @@ namespace XlDeviceAccess.Vtp
                 throw new VtpException(nameof(_client.StartInstallAplication), startInstallResult);
             }
 
-            // Blocks with no timeout until progress reaches 100; if the device never reports 100
-            // this call never returns.
+            // Blocks with no timeout until progress reaches 100 or a result fails; if the device
+            // reports neither this call never returns.
             mWaitHandle.WaitOne();
+
+            if (!mInstallResult.Succeeded)
+            {
+                throw new VtpException(nameof(_client.StartInstallAplication), mInstallResult);
+            }
         }
 
         private VtpResult OnProgress(ushort progress, VtpResult result)
         {
-            // Intermediate progress only passes the result back; a result that failed below 100
-            // does not release the wait.
-            if (progress < 100)
+            // Intermediate progress only passes the result back; a failed result releases the wait
+            // at any progress.
+            if (progress < 100 && result.Succeeded)
             {
                 return result;
             }
 
+            mInstallResult = result;
             mWaitHandle.Set();
             return result;
         }
@@ -123,6 +135,7 @@ namespace XlDeviceAccess.Vtp
         public void Dispose()
         {
             _client.Release();
+            mWaitHandle.Dispose();
         }
     }
 }
