@@ -97,7 +97,7 @@ namespace XlDeviceAccess.Tests
             // A failed result, before or at progress 100, fails the install.
             foreach (ushort progress in new ushort[] { 50, 100 })
             {
-                var install = Task.Run(() => new VtpApplicationInstaller(new FailingClient { Progress = progress }).Install(Offer("2.0")));
+                var install = Task.Run(() => Install(new FailingClient { Progress = progress }, "2.0"));
                 Assert.IsType<VtpException>(Assert.Throws<AggregateException>(() => install.Wait(10000)).InnerException);
             }
         }
