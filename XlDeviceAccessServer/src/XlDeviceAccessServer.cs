@@ -94,12 +94,12 @@ namespace XlDeviceAccess.Server
                 Output("DiscoverDevices");
                 IEnumerable<DeviceBrief> deviceBriefs = _backend.DiscoverDevices().ToList();
                 data = JsonConvert.SerializeObject(deviceBriefs);
-                return (int) NativeMethods.XL_SUCCESS;
+                return NativeMethods.XL_SUCCESS;
             }
             catch (XlException e)
             {
                 data = null;
-                return (int)e.Status;
+                return e.Status;
             }
         }
 
@@ -110,12 +110,12 @@ namespace XlDeviceAccess.Server
                 Output("GetDeviceDetails");
                 IEnumerable<DeviceInfo> deviceInfos = _backend.GetDeviceDetails();
                 data = JsonConvert.SerializeObject(deviceInfos);
-                return (int)NativeMethods.XL_SUCCESS;
+                return NativeMethods.XL_SUCCESS;
             }
             catch (XlException e)
             {
                 data = null;
-                return (int)e.Status;
+                return e.Status;
             }
         }
 
@@ -126,13 +126,13 @@ namespace XlDeviceAccess.Server
                 Output("GetGpbModel" + deviceUid);
                 var rawData = _backend.GetGpbModel(Guid.Parse(deviceUid));
                 data = new Blob(rawData);
-                return (int)NativeMethods.XL_SUCCESS;
+                return NativeMethods.XL_SUCCESS;
             }
             catch (XlException e)
             {
                 Console.WriteLine($"Failed to get GpbModel from device [ErrorCode: {e.Status}]");
                 data = new Blob();
-                return (int)e.Status;
+                return e.Status;
             }
         }
 
@@ -142,12 +142,12 @@ namespace XlDeviceAccess.Server
             {
                 Output("WriteGpbModel" + deviceUid);
                 _backend.WriteGpbModel(Guid.Parse(deviceUid), data.PeekData());
-                return (int)NativeMethods.XL_SUCCESS;
+                return NativeMethods.XL_SUCCESS;
             }
             catch (XlException e)
             {
                 data = null;
-                return (int)e.Status;
+                return e.Status;
             }
         }
 
@@ -159,28 +159,28 @@ namespace XlDeviceAccess.Server
                 var jsonSettings = new JsonSerializerSettings { TypeNameHandling = TypeNameHandling.All };
                 EnsureCommandTypes(command);
                 _backend.ExecuteCommand(JsonConvert.DeserializeObject<IXlCommand>(command, jsonSettings));
-                return (int) NativeMethods.XL_SUCCESS;
+                return NativeMethods.XL_SUCCESS;
             }
             catch (XlException e)
             {
-                return (int)e.Status;
+                return e.Status;
             }
             catch (Exception e) when (e is JsonException || e is FileLoadException)
             {
-                return (int)NativeMethods.XL_ERR_WRONG_PARAMETER;
+                return NativeMethods.XL_ERR_WRONG_PARAMETER;
             }
         }
 
         public override int BackupVasetCount(out uint count)
         {
             count = (uint)_backend.GetBackupVasetContents().Count();
-            return (int) NativeMethods.XL_SUCCESS;
+            return NativeMethods.XL_SUCCESS;
         }
 
         public override int GetVaset(uint index, out string fileContent)
         {
             fileContent = _backend.GetBackupVasetContents().ElementAt((int) index);
-            return (int) NativeMethods.XL_SUCCESS;
+            return NativeMethods.XL_SUCCESS;
         }
         #endregion
 

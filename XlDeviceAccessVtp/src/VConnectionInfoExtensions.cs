@@ -19,7 +19,7 @@ namespace XlDeviceAccess.Vtp
                 case ConnectionType.Ip:
                     // The endpoint port is 4711, which differs from the 12355 used by
                     // Ipv4ConnectionInfo, so a round trip does not keep the port.
-                    return new Ipv4ConnectionInfo { EndPoint = new IPEndPoint((long)info.IpV4Address, 4711), Id = Guid.Parse(info.DeviceGuid.ToString()) };
+                    return new Ipv4ConnectionInfo { EndPoint = new IPEndPoint(info.IpV4Address, 4711), Id = Guid.Parse(info.DeviceGuid.ToString()) };
                 default:
                     throw new ArgumentException(nameof(info));
             }
